@@ -1,0 +1,13 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace PdfTextEditor.Pdf;
+
+/// <summary>
+/// Shape kinds for drawn shapes.
+/// </summary>
+public enum ShapeKind { Rect, Ellipse, Line, Arrow }
+/// <summary>
+/// Kinds of text markup.
+/// </summary>
+public enum MarkKind { Highlight, Underline, Strike }
