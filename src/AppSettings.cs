@@ -8,6 +8,7 @@ public sealed class AppSettings
     public string ApiKey { get; init; } = "";
     public int CatalogMaxAgeDays { get; init; } = 30;
     public string FontCacheDir { get; init; } = "";
+    public string ApiUrl { get; init; } = "https://www.googleapis.com/webfonts/v1/webfonts";
 
     public static AppSettings Load()
     {
@@ -24,7 +25,8 @@ public sealed class AppSettings
         {
             ApiKey = gf.TryGetProperty("ApiKey", out var k) ? k.GetString() ?? "" : "",
             CatalogMaxAgeDays = gf.TryGetProperty("CatalogMaxAgeDays", out var d) ? d.GetInt32() : 30,
-            FontCacheDir = gf.TryGetProperty("CacheDir", out var cd) ? cd.GetString() ?? "" : ""
+            FontCacheDir = gf.TryGetProperty("CacheDir", out var cd) ? cd.GetString() ?? "" : "",
+            ApiUrl = gf.TryGetProperty("ApiUrl", out var u) ? u.GetString() ?? "" : "https://www.googleapis.com/webfonts/v1/webfonts"
         };
     }
 

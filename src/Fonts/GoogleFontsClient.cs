@@ -62,7 +62,7 @@ public sealed class GoogleFontsClient
 
         try
         {
-            var url = $"https://www.googleapis.com/webfonts/v1/webfonts?key={Uri.EscapeDataString(_settings.ApiKey)}&sort=alpha";
+            var url = $"{_settings.ApiUrl}?key={Uri.EscapeDataString(_settings.ApiKey)}&sort=alpha";
             var json = await _http.GetStringAsync(url);
             // The file is written only after it parses, so a bad response never replaces a good
             // cached catalog.
