@@ -12,6 +12,12 @@ using System.Text.RegularExpressions;
 namespace PdfTextEditor.Pdf;
 
 /// <summary>
+/// One text-showing operator found by Scan: the byte range from its operand to the operator's end
+/// (Start -1 when unknown), and the Tf font name and size in force there, copied verbatim.
+/// </summary>
+public sealed record ShowOp(int Start, int End, string? FontName, string? FontSize, bool Replaceable);
+
+/// <summary>
 /// PDF 문서 분석 + 텍스트 편집.
 ///
 /// 편집은 원본 바이트를 스캔·분석만 한다 (ShowOp 리스트). 쓰기는 원본을

@@ -291,7 +291,7 @@ public static class PdfImages
     {
         // The opaque white fill hides the image visually, but the image data stays in the file.
         return PdfOps.AddShape(pdf, page, ShapeKind.Rect, left, bottom, left + width, bottom + height,
-            new Rgb(0xFF, 0xFF, 0xFF), 0.1, fillOpacity: 1.0, fill: true);
+            new Rgb(0xFF, 0xFF, 0xFF), 0.1, opacity: 1.0, fill: true);
     }
 
     // ─────────────────────── 이미지 교체 (삭제 + 새 이미지 추가) ───────────────────────

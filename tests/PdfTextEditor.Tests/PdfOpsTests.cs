@@ -105,6 +105,7 @@ public class PdfOpsDrawingTests
         Assert.Equal(2, Regex.Matches(c, @"<[0-9A-F]+> Tj").Count);
         Assert.Contains(" gs", c);
         Assert.Equal(new[] { "/Type0/Identity-H" }, FontNames(pdf));
+        Assert.Equal("first\nsecond", PdfSearch.ExtractPageTexts(pdf)[0]);
     }
 
     [Fact]
@@ -113,21 +114,25 @@ public class PdfOpsDrawingTests
         byte[] pdf = PdfOps.CreateBlank(2);
         byte[] wm = PdfOps.Watermark(pdf, "DRAFT", Sans(), 40, 45, 0.3, Red);
         Assert.Matches(@"0\.7071 0\.7071 -0\.7071 0\.7071 [\d.]+ [\d.]+ Tm", Content(wm, 2));
+        Assert.Equal(new[] { "DRAFT", "DRAFT" }, PdfSearch.ExtractPageTexts(wm));
 
         byte[] hf = PdfOps.HeaderFooter(pdf, new[] { "L", "", "", "", "{n} / {N}", "" }, Sans(), 10, Red, 20);
         Assert.Contains("1 0 0 1 20 812 Tm", Content(hf, 2));
         Assert.Equal(2, Regex.Matches(Content(hf, 2), "Tj").Count);
+        Assert.Equal(new[] { "L\n1 / 2", "L\n2 / 2" }, PdfSearch.ExtractPageTexts(hf));
 
         byte[] table = PdfOps.AddTable(pdf, 1, 100, 700, 2, new[] { "a", "b", "c" }, Sans(), 10, Red, 50, 20, 1);
         string t = Content(table);
         Assert.Equal(3, Regex.Matches(t, "Tj").Count);
         Assert.Contains("1 0 0 1 154 685 Tm", t); // row 1, column 2: x + cw + 4, top - rh + (rh - fs) / 2
         Assert.Contains("100 660 l", t);           // the left border runs down two rows
+        Assert.Equal("a b\nc", PdfSearch.ExtractPageTexts(table)[0]);
 
         byte[] chart = PdfOps.AddBarChart(pdf, 1, 100, 100, 200, 100, new[] { 1.0, 2.0 }, new[] { "x" }, Sans(), Red, new Rgb(0, 0, 0));
         string ch = Content(chart);
         Assert.Equal(2, Regex.Matches(ch, " re").Count);
         Assert.Equal(4, Regex.Matches(ch, "Tj").Count);
+        Assert.Equal("x\n1\n2\n2", PdfSearch.ExtractPageTexts(chart)[0]);
         Assert.Equal(Content(pdf), Content(PdfOps.AddBarChart(pdf, 1, 0, 0, 10, 10, Array.Empty<double>(), Array.Empty<string>(), Sans(), Red, Red)));
     }
 
