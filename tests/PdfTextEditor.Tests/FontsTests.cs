@@ -104,9 +104,17 @@ public class SettingsTests
     }
 
     [Fact]
-    public void Load_reads_the_shipped_appsettings()
+    public void Load_reads_the_shipped_appsettings_and_an_ApiUrl_written_into_one()
     {
         AppSettings s = AppSettings.Load();
         Assert.Equal(("", 30, "", "https://www.googleapis.com/webfonts/v1/webfonts"), (s.ApiKey, s.CatalogMaxAgeDays, s.FontCacheDir, s.ApiUrl));
+        string path = Path.Combine(AppContext.BaseDirectory, "appsettings.json"), shipped = File.ReadAllText(path);
+        try
+        {
+            File.WriteAllText(path, """{ "GoogleFonts": { "ApiKey": "k", "ApiUrl": "https://127.0.0.1:8443/webfonts/v1/webfonts" } }""");
+            AppSettings written = AppSettings.Load();
+            Assert.Equal(("k", 30, "https://127.0.0.1:8443/webfonts/v1/webfonts"), (written.ApiKey, written.CatalogMaxAgeDays, written.ApiUrl));
+        }
+        finally { File.WriteAllText(path, shipped); }
     }
 }
