@@ -53,6 +53,9 @@ public sealed class FontServer : IAsyncDisposable
         return new FontServer(app, baseUrl);
     }
 
+    /// <summary>Waits until the process is asked to stop (Ctrl+C, SIGTERM).</summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         await _app.StopAsync();

@@ -9,8 +9,5 @@ if (args.Length < 3)
 }
 await using FontServer server = await FontServer.StartAsync(args[0], int.Parse(args[1]), args[2]);
 Console.WriteLine($"Google Fonts stand-in: {server.ApiUrl} (certificate: {args[2]})");
-var stop = new TaskCompletionSource();
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
-AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
-await stop.Task;
+await server.WaitForShutdownAsync();
 return 0;

@@ -7,9 +7,20 @@ namespace PdfTextEditor.Tests;
 /// <summary>The font-server stand-in, started once on a free loopback port.</summary>
 public sealed class FontServerFixture : IAsyncLifetime
 {
-    /// <summary>The run's SSL_CERT_FILE: the stand-in writes its certificate there.</summary>
-    public static string CertPath => Environment.GetEnvironmentVariable("SSL_CERT_FILE")
-        ?? throw new InvalidOperationException("run the tests with SSL_CERT_FILE set (see README)");
+    /// <summary>
+    /// The run's SSL_CERT_FILE: the stand-in writes its certificate there. A file holding other
+    /// certificates (the system's bundle) is never overwritten.
+    /// </summary>
+    public static string CertPath
+    {
+        get
+        {
+            string? path = Environment.GetEnvironmentVariable("SSL_CERT_FILE");
+            if (path == null || (File.Exists(path) && File.ReadAllText(path).Split("BEGIN CERTIFICATE").Length > 2))
+                throw new InvalidOperationException("run the tests with SSL_CERT_FILE set to a file of their own (see README)");
+            return path;
+        }
+    }
 
     public FontServer Server { get; private set; } = null!;
 

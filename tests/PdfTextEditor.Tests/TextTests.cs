@@ -77,7 +77,7 @@ public class PdfEngineTests
         byte[] pdf = Paragraphs();
         PageAnalysis a = new PdfEngine().Analyze(pdf, 1);
         Assert.Equal(new[] { "The quick brown fox jumps over the dog.", "Second paragraph" }, a.Runs.Select(r => r.Text));
-        Assert.Equal(PdfEngine.Scan(Open(pdf).Pages.Count > 0 ? ContentBytes(pdf) : Array.Empty<byte>()).Count, a.ShowCount);
+        Assert.Equal(PdfEngine.Scan(ContentBytes(pdf)).Count, a.ShowCount);
         TextRun first = a.Runs[0];
         Assert.Equal(new[] { 0, 1 }, first.Indices);
         Assert.InRange(50, first.Left - 1, first.Left + 1);
