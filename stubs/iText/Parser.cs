@@ -26,17 +26,11 @@ namespace iText.Kernel.Pdf
         public PdfString(byte[] bytes) { Bytes = bytes; }
     }
 
-    /// <summary>An array operand of a content operator (e.g. TJ's).</summary>
-    public class PdfArrayOperand : PdfObject
-    {
-        internal readonly List<PdfObject> Items;
-        public PdfArrayOperand(List<PdfObject> items) { Items = items; }
-    }
 }
 
 namespace iText.Kernel.Pdf.Canvas.Parser
 {
-    public enum EventType { BEGIN_TEXT, RENDER_TEXT, END_TEXT, RENDER_IMAGE, RENDER_PATH, CLIP_PATH_CHANGED }
+    public enum EventType { RENDER_TEXT, RENDER_IMAGE }
 
     public interface IContentOperator
     {
@@ -102,7 +96,7 @@ namespace iText.Kernel.Pdf.Canvas.Parser
             });
             On("TJ", (p, o) =>
             {
-                if (o.Count == 0 || o[0] is not PdfArrayOperand a) return;
+                if (o.Count == 0 || o[0] is not PdfArray a) return;
                 foreach (PdfObject item in a.Items)
                     if (item is PdfString s) p.Show(s.Bytes);
                     else if (item is PdfNumber n) p.Advance((float)(-n.Value / 1000 * p._gs.Size * p._gs.Scale / 100));
@@ -302,7 +296,7 @@ namespace iText.Kernel.Pdf.Canvas.Parser
                     items.Add(new PdfLiteral(s[st..i]));
                 }
                 i++;
-                return new PdfArrayOperand(items);
+                return new PdfArray(items);
             }
             int from = i++;
             while (i < s.Length && !Ws(s[i]) && !Delim(s[i])) i++;

@@ -268,8 +268,9 @@ namespace iText.Kernel.Pdf
 
     public class PdfArray : PdfObject
     {
-        internal readonly float[] Values;
-        public PdfArray(float[] values) { Values = values; }
+        internal readonly List<PdfObject> Items;
+        public PdfArray(float[] values) { Items = values.Select(v => (PdfObject)new PdfNumber(v)).ToList(); }
+        internal PdfArray(List<PdfObject> items) { Items = items; }
     }
 
     /// <summary>An operator as the content processor hands it on.</summary>
@@ -290,7 +291,7 @@ namespace iText.Kernel.Pdf
             Sharp.PdfInteger n => n.Value,
             Sharp.PdfReal r => r.Value,
             Sharp.PdfLongInteger l => l.Value,
-            Sharp.PdfNumberObject o => double.Parse(o.ToString(), CultureInfo.InvariantCulture),
+            Sharp.PdfNumberObject o => double.Parse(o.ToString()!, CultureInfo.InvariantCulture),
             _ => 0
         };
 
@@ -320,7 +321,8 @@ namespace iText.Kernel.Pdf
             PdfName n => new Sharp.PdfName("/" + n.GetValue()),
             PdfStream { Dict: not null } s => s.Dict.Reference ?? (Sharp.PdfItem)s.Dict,
             PdfDictionary { Dict: not null } d => d.Dict.Reference ?? (Sharp.PdfItem)d.Dict,
-            PdfArray a => new Sharp.PdfArray(null!, a.Values.Select(v => (Sharp.PdfItem)new Sharp.PdfReal(v)).ToArray()),
+            PdfNumber n => new Sharp.PdfReal(n.Value),
+            PdfArray a => new Sharp.PdfArray(null!, a.Items.Select(ToSharp).ToArray()),
             _ => throw new ArgumentException("unsupported object")
         };
     }

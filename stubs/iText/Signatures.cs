@@ -96,7 +96,7 @@ namespace iText.Signatures
 
     public class PdfSigner
     {
-        public enum CryptoStandard { CMS, CADES }
+        public enum CryptoStandard { CMS }
 
         private readonly byte[] _input;
         private readonly Stream _output;
