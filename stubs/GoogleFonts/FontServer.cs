@@ -84,10 +84,11 @@ public sealed class FontServer : IAsyncDisposable
             try
             {
                 var collection = new FontCollection();
-                FontFamily family = collection.Add(path, out FontDescription desc);
+                byte[] bytes = File.ReadAllBytes(path);
+                FontFamily family = collection.Add(new MemoryStream(bytes), out FontDescription desc);
                 FontMetrics m = family.CreateFont(12, desc.Style).FontMetrics;
                 bool italic = desc.Style is FontStyle.Italic or FontStyle.BoldItalic;
-                int weight = Weight(File.ReadAllBytes(path)) ?? (desc.Style is FontStyle.Bold or FontStyle.BoldItalic ? 700 : 400);
+                int weight = Weight(bytes) ?? (desc.Style is FontStyle.Bold or FontStyle.BoldItalic ? 700 : 400);
                 string variant = weight == 400 ? (italic ? "italic" : "regular") : weight.ToString(CultureInfo.InvariantCulture) + (italic ? "italic" : "");
                 fonts.Add((desc.FontFamilyInvariantCulture, weight, italic, variant, name, Subsets(m)));
             }

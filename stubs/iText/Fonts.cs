@@ -45,14 +45,13 @@ namespace iText.IO.Font
         {
             Bytes = bytes;
             var collection = new FontCollection();
-            collection.Add(new MemoryStream(bytes), out FontDescription desc);
-            Metrics = collection.Get(desc.FontFamilyInvariantCulture).CreateFont(1000, desc.Style).FontMetrics;
+            FontFamily family = collection.Add(new MemoryStream(bytes), out FontDescription desc);
+            Metrics = family.CreateFont(1000, desc.Style).FontMetrics;
             string ps = desc.GetNameById(System.Globalization.CultureInfo.InvariantCulture,
                 SixLabors.Fonts.WellKnownIds.KnownNameIds.PostscriptName);
             if (string.IsNullOrWhiteSpace(ps)) ps = desc.FontNameInvariantCulture.Replace(" ", "");
-            int weight = Os2Weight(bytes) ?? (desc.Style is FontStyle.Bold or FontStyle.BoldItalic ? 700 : 400);
-            _names = new FontNames(ps, weight, desc.Style is FontStyle.Bold or FontStyle.BoldItalic,
-                desc.Style is FontStyle.Italic or FontStyle.BoldItalic);
+            bool bold = desc.Style is FontStyle.Bold or FontStyle.BoldItalic;
+            _names = new FontNames(ps, Os2Weight(bytes) ?? (bold ? 700 : 400), bold, desc.Style is FontStyle.Italic or FontStyle.BoldItalic);
         }
 
         /// <summary>A font known only by its names, as a PDF's font dictionary gives them.</summary>

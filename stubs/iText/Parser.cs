@@ -193,6 +193,7 @@ namespace iText.Kernel.Pdf.Canvas.Parser
 
         private static bool Ws(char c) => c is '\0' or '\t' or '\n' or '\f' or '\r' or ' ';
         private static bool Delim(char c) => "()<>[]{}/%".IndexOf(c) >= 0;
+        private static bool OperandStart(char c) => c is '(' or '<' or '[' or '/' or '+' or '-' or '.' || char.IsDigit(c);
         private static readonly Regex IdRe = new(@"\sID\s"), EiRe = new(@"\sEI(?=\s|$)");
 
         /// <summary>Reads the content as PdfEngine.Scan does, and hands each operator on.</summary>
@@ -206,7 +207,7 @@ namespace iText.Kernel.Pdf.Canvas.Parser
                 char c = s[i];
                 if (Ws(c)) { i++; continue; }
                 if (c == '%') { while (i < s.Length && s[i] != '\n' && s[i] != '\r') i++; continue; }
-                if (c is '(' or '<' or '[' or '/' or '+' or '-' or '.' || char.IsDigit(c))
+                if (OperandStart(c))
                 {
                     operands.Add(Operand(s, ref i));
                     continue;
@@ -290,7 +291,7 @@ namespace iText.Kernel.Pdf.Canvas.Parser
                 {
                     if (Ws(s[i])) { i++; continue; }
                     if (s[i] is ')' or '>' or '{' or '}') { i++; continue; }
-                    if (s[i] is '(' or '<' or '[' or '/' or '+' or '-' or '.' || char.IsDigit(s[i])) { items.Add(Operand(s, ref i)); continue; }
+                    if (OperandStart(s[i])) { items.Add(Operand(s, ref i)); continue; }
                     int st = i;
                     while (i < s.Length && !Ws(s[i]) && !Delim(s[i])) i++;
                     items.Add(new PdfLiteral(s[st..i]));

@@ -245,7 +245,7 @@ namespace iText.Signatures
             Sharp.Advanced.PdfReference r => $"{r.ObjectNumber} {r.GenerationNumber} R",
             Sharp.PdfObject { Reference: not null } o => Ref(o),
             Sharp.PdfRectangle rect => $"[{F(rect.X1)} {F(rect.Y1)} {F(rect.X2)} {F(rect.Y2)}]",
-            Sharp.PdfDictionary d => "<<" + string.Concat(d.Elements.Select(e => " " + e.Key + " " + Write(e.Value))) + " >>",
+            Sharp.PdfDictionary d => Dict(d),
             Sharp.PdfArray a => "[" + string.Join(" ", a.Elements.Select(Write)) + "]",
             Sharp.PdfString s => s.Value.All(c => c < 256) ? "<" + Convert.ToHexString(Encoding.Latin1.GetBytes(s.Value)) + ">" : Text(s.Value),
             Sharp.PdfInteger or Sharp.PdfLongInteger or Sharp.PdfName or Sharp.PdfBoolean => item.ToString()!,
