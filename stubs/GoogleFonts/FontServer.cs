@@ -1,5 +1,5 @@
 // Stand-in for the Google Fonts web API: serves, over HTTPS on 127.0.0.1 only, a catalog built from
-// a folder of font files (GET /webfonts/v1/webfonts?key=…&sort=alpha) and the files it lists.
+// one or more folders of font files (GET /webfonts/v1/webfonts?key=…&sort=alpha) and the files it lists.
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
@@ -21,9 +21,10 @@ public sealed class FontServer : IAsyncDisposable
 
     /// <summary>
     /// Starts the server on 127.0.0.1:port (0 takes a free port) with a new self-signed
-    /// certificate for 127.0.0.1 and localhost, written as PEM to certPath.
+    /// certificate for 127.0.0.1 and localhost, written as PEM to certPath. folders is one folder, or
+    /// several joined by Path.PathSeparator (':' on Linux); of two files with one name, the first folder's is served.
     /// </summary>
-    public static async Task<FontServer> StartAsync(string folder, int port, string certPath)
+    public static async Task<FontServer> StartAsync(string folders, int port, string certPath)
     {
         // One certificate a path for the whole process: a client trusts the file as it first reads it.
         X509Certificate2 cert;
@@ -33,8 +34,10 @@ public sealed class FontServer : IAsyncDisposable
                 Certificates[certPath] = cert = MakeCertificate();
                 File.WriteAllText(certPath, cert.ExportCertificatePem() + "\n");
             }
-        Dictionary<string, string> Files() => Directory.GetFiles(folder)
+        Dictionary<string, string> Files() => folders.Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
+            .SelectMany(Directory.GetFiles)
             .Where(f => f.EndsWith(".ttf", true, null) || f.EndsWith(".otf", true, null))
+            .DistinctBy(Path.GetFileName)
             .ToDictionary(f => Path.GetFileName(f), f => f, StringComparer.Ordinal);
 
         WebApplicationBuilder builder = WebApplication.CreateSlimBuilder();
