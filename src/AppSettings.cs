@@ -107,9 +107,8 @@ public sealed class AppSettings
     /// <summary>다음에 실행할 때 튜토리얼을 다시 띄웁니다.</summary>
     public static void ResetTutorialSeen()
     {
-        // Deletes the whole prefs file, so recent fonts and language are cleared along with the
-        // tutorial flag.
-        try { if (File.Exists(PrefPath)) File.Delete(PrefPath); } catch { }
+        // Only the tutorial flag is cleared; the language and recent fonts stay.
+        WritePrefs(new Dictionary<string, object?> { ["TutorialSeen"] = false });
     }
 
     /// <summary>최근 사용한 글꼴 (최신순)</summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 
@@ -57,11 +58,11 @@ public static class DisplayTextTranslator
         // A full-phrase match wins over piecewise replacement.
         if (map.TryGetValue(source, out var exact)) return exact;
 
-        // Text with no exact entry is translated by replacing every known key inside it, in
-        // dictionary order. For example, "PDF 편집기 도움말" first becomes "PDF Editor 도움말", then "PDF
-        // Editor Help".
+        // Text with no exact entry is translated by replacing every known key inside it, longest
+        // key first, so "취소선" is not cut by "취소". For example, "PDF 편집기 도움말" first becomes
+        // "PDF Editor 도움말", then "PDF Editor Help".
         var translated = source;
-        foreach (var item in map)
+        foreach (var item in map.OrderByDescending(item => item.Key.Length))
         {
             // One-character keys such as "선" are skipped here. Otherwise they would be replaced
             // inside longer words like "취소선" and leave mixed text.
@@ -84,12 +85,18 @@ public static class DisplayTextTranslator
             case Window w:
                 w.Title = TranslateText(w.Title);
                 break;
+            case TextBlock tb when BindingOperations.IsDataBound(tb, TextBlock.TextProperty):
+                // A local value would replace the binding, so a bound text is left as it is.
+                return;
             case TextBlock tb:
-                tb.Text = TranslateText(tb.Text);
-                // Inline Runs are translated separately, because formatted text may be held in
-                // Inlines rather than in Text.
-                foreach (var inline in tb.Inlines)
-                    if (inline is Run run) run.Text = TranslateText(run.Text);
+                // Inline Runs are translated in place, not through Text, so formatted inlines and
+                // hyperlinks keep their form. Runs inside a Span are reached by the case below.
+                foreach (var inline in tb.Inlines.ToList())
+                    if (inline is Run run && !BindingOperations.IsDataBound(run, Run.TextProperty)) run.Text = TranslateText(run.Text);
+                break;
+            case Span span:
+                foreach (var inline in span.Inlines.ToList())
+                    if (inline is Run run && !BindingOperations.IsDataBound(run, Run.TextProperty)) run.Text = TranslateText(run.Text);
                 break;
             // Only string content is touched. Element content is reached by the tree walk instead.
             case ContentControl cc when cc.Content is string contentText:
@@ -106,11 +113,14 @@ public static class DisplayTextTranslator
         // tooltips are translated.
         if (obj is FrameworkElement fe && fe.ToolTip is string tip) fe.ToolTip = TranslateText(tip);
 
-        int count = VisualTreeHelper.GetChildrenCount(obj);
+        // Only a Visual has visual children; a Span or other content element is walked logically.
+        int count = obj is Visual ? VisualTreeHelper.GetChildrenCount(obj) : 0;
         for (int i = 0; i < count; i++)
             TranslateObject(VisualTreeHelper.GetChild(obj, i));
 
-        foreach (var child in LogicalTreeHelper.GetChildren(obj))
+        // The children are listed first, since translating a Span's runs changes its TextBlock's
+        // content.
+        foreach (var child in LogicalTreeHelper.GetChildren(obj).Cast<object>().ToList())
             if (child is DependencyObject child2) TranslateObject(child2);
     }
 

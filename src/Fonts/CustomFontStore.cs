@@ -59,10 +59,12 @@ public sealed class CustomFontStore
         family = family.Trim();
         if (string.IsNullOrWhiteSpace(family)) family = Path.GetFileNameWithoutExtension(sourcePath);
 
-        // The stored file is named after the sanitized family, so two families that sanitize alike
-        // share one file and the later copy overwrites it.
+        // The stored file is named after the sanitized family. When another family's name
+        // sanitizes alike, a numbered name keeps the two files apart.
         var fileName = Sanitize(family) + ext;
         var dest = Path.Combine(_dir, fileName);
+        for (int n = 2; _entries.Values.Any(e => e.Path.Equals(dest, StringComparison.OrdinalIgnoreCase) && !e.Family.Equals(family, StringComparison.OrdinalIgnoreCase)); n++)
+            dest = Path.Combine(_dir, Sanitize(family) + "-" + n + ext);
         File.Copy(sourcePath, dest, overwrite: true);
 
         var entry = new CustomFontEntry(family, dest, ext);

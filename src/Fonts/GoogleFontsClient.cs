@@ -114,13 +114,13 @@ public sealed class GoogleFontsClient
         {
             "korean" or "ko"
                 => all.Where(f => f.Subsets.Contains("korean", StringComparer.OrdinalIgnoreCase)
-                    || f.Family.Contains("KR", StringComparison.OrdinalIgnoreCase) || f.Family.StartsWith("Nanum", StringComparison.OrdinalIgnoreCase) || f.Family.StartsWith("Gowun", StringComparison.OrdinalIgnoreCase)),
+                    || f.Family.Contains("KR", StringComparison.Ordinal) || f.Family.StartsWith("Nanum", StringComparison.OrdinalIgnoreCase) || f.Family.StartsWith("Gowun", StringComparison.OrdinalIgnoreCase)),
             "ja" or "japanese"
                 => all.Where(f => f.Subsets.Contains("japanese", StringComparer.OrdinalIgnoreCase)
                     || f.Family.Contains("JP", StringComparison.OrdinalIgnoreCase)),
             "zh" or "chinese" or "chinese-simplified"
                 => all.Where(f => f.Subsets.Any(s => s.Contains("chinese", StringComparison.OrdinalIgnoreCase))
-                    || f.Family.Contains("SC", StringComparison.OrdinalIgnoreCase) || f.Family.Contains("TC", StringComparison.OrdinalIgnoreCase) || f.Family.Contains("CN", StringComparison.OrdinalIgnoreCase)),
+                    || f.Family.Contains("SC", StringComparison.Ordinal) || f.Family.Contains("TC", StringComparison.Ordinal) || f.Family.Contains("CN", StringComparison.Ordinal)),
             "latin"
                 => all.Where(f => f.Subsets.Contains("latin", StringComparer.OrdinalIgnoreCase) || f.Subsets.Count == 0),
             "cyrillic"
@@ -176,7 +176,7 @@ public sealed class GoogleFontsClient
     public bool SupportsKorean(string family)
     {
         var f = Find(family);
-        // Unlike FilterByLanguage, this comparison and the name checks below are case-sensitive.
+        // Unlike FilterByLanguage, this comparison and the Nanum/Gowun checks below are case-sensitive.
         if (f != null) return f.Subsets.Contains("korean");
         return family.Contains("KR") || family.StartsWith("Nanum") || family.StartsWith("Gowun");
     }

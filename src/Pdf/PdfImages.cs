@@ -60,8 +60,9 @@ public static class PdfImages
                 if (byName.TryGetValue(bare, out var q) && q.Count > 0) { var t = q.Dequeue(); s = t.Start; e = t.End; }
                 else if (byName.TryGetValue("/" + bare, out q) && q.Count > 0) { var t = q.Dequeue(); s = t.Start; e = t.End; }
             }
-            // 폴백: 이름 매칭 실패 시 순서대로
-            if (s < 0 && i < doRanges.Count) { s = doRanges[i].Start; e = doRanges[i].End; nameKey ??= doRanges[i].Name; }
+            // 폴백: 이름이 없고 이미지마다 Do가 하나씩일 때만 순서대로. 인라인 이미지나 폼 안의 이미지는
+            // 페이지에 제 Do가 없으므로 구간 없이 남고, Delete가 거절한다.
+            if (s < 0 && info.Name == null && listener.Items.Count == doRanges.Count && i < doRanges.Count) { s = doRanges[i].Start; e = doRanges[i].End; nameKey ??= doRanges[i].Name; }
             // Name falls back to the name from the range so that resource removal still has a key.
             result.Add(info with { StreamStart = s, StreamEnd = e, Name = nameKey ?? info.Name });
         }
@@ -220,6 +221,12 @@ public static class PdfImages
             var res = page.GetResources();
             var key = name.StartsWith('/') ? new PdfName(name[1..]) : new PdfName(name);
             var xObjects = res.GetResource(PdfName.XObject);
+            // The entry stays while another Do on this page still draws it, or while another page
+            // draws from the same (shared or inherited) XObject dictionary.
+            if (FindImageDoRanges(page.GetContentBytes()).Any(r => r.Name == key.GetValue())) return;
+            var doc = page.GetDocument();
+            for (int p = 1; p <= doc.GetNumberOfPages(); p++)
+                if (doc.GetPage(p) != page && Equals(doc.GetPage(p).GetResources().GetResource(PdfName.XObject), xObjects)) return;
             if (xObjects is PdfDictionary dict && dict.ContainsKey(key)) dict.Remove(key);
         }
         catch { /* 리소스 정리는 실패해도 무방 */ }

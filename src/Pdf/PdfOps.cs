@@ -83,8 +83,9 @@ public static class PdfOps
         // The new page copies the size of the page it follows, clamped to 1..n, so after = 0 takes
         // page 1's size and an after past the end takes the last page's size.
         Rectangle r = doc.GetPage(Math.Max(1, Math.Min(after, n))).GetPageSize();
-        // AddNewPage inserts at index after + 1, so after = 0 puts the blank page first.
-        doc.AddNewPage(after + 1, new PageSize(r));
+        // AddNewPage inserts at index after + 1, so after = 0 puts the blank page first; an after
+        // past the end puts it last.
+        doc.AddNewPage(Math.Min(after, n) + 1, new PageSize(r));
     });
 
     /// <summary>선택한 페이지만으로 새 PDF를 만든다.</summary>

@@ -174,6 +174,8 @@ namespace iText.Kernel.Pdf
 
         public PdfDictionary GetPdfObject() => new(Page);
 
+        public PdfDocument GetDocument() => Document;
+
         public PdfPage AddAnnotation(Annot.PdfAnnotation annotation)
         {
             Sharp.PdfDictionary a = annotation.Build(Document);
@@ -248,6 +250,9 @@ namespace iText.Kernel.Pdf
         public void Put(PdfName key, PdfObject value) => Dict!.Elements["/" + key.GetValue()] = PdfHelp.ToSharp(value);
         public bool ContainsKey(PdfName key) => Dict!.Elements.ContainsKey("/" + key.GetValue());
         public void Remove(PdfName key) => Dict!.Elements.Remove("/" + key.GetValue());
+        /// <summary>Two wrappers of one dictionary are the same object.</summary>
+        public override bool Equals(object? obj) => obj is PdfDictionary d && Dict != null && ReferenceEquals(d.Dict, Dict);
+        public override int GetHashCode() => Dict?.GetHashCode() ?? 0;
     }
 
     public class PdfStream : PdfDictionary

@@ -73,6 +73,13 @@ public class GoogleFontsClientTests : IClassFixture<FontServerFixture>
         Assert.Equal(new[] { "DejaVu Sans", "DejaVu Serif" }, gf.FilterByLanguage("latin").Select(f => f.Family));
         Assert.Equal(new[] { "DejaVu Sans" }, gf.FilterByLanguage("cyrillic", "sans").Select(f => f.Family));
         Assert.Empty(gf.FilterByLanguage("korean"));
+
+        string cache = TempDir();
+        File.WriteAllText(Path.Combine(cache, "_catalog.json"), """{"items":[{"family":"Krona One"},{"family":"Dancing Script"},{"family":"Noto Sans KR"},{"family":"Noto Sans SC"}]}""");
+        var named = FontServerFixture.Client(_fx.Server.ApiUrl, cache);
+        Assert.True(await named.EnsureCatalogAsync());
+        Assert.Equal(new[] { "Noto Sans KR" }, named.FilterByLanguage("korean").Select(f => f.Family));
+        Assert.Equal(new[] { "Noto Sans SC" }, named.FilterByLanguage("chinese").Select(f => f.Family));
     }
 
     [Fact]

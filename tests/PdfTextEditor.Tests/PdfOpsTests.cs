@@ -35,6 +35,8 @@ public class PdfOpsPageTests
         byte[] inserted = PdfOps.InsertBlank(PdfOps.DeletePage(pdf, 1), 0);
         Assert.Equal(3, PdfOps.PageCount(inserted));
         Assert.Equal(612, Width(inserted, 1));
+        byte[] past = PdfOps.InsertBlank(pdf, 9);
+        Assert.Equal((4, 420.0), (PdfOps.PageCount(past), Width(past, 4)));
 
         byte[] picked = PdfOps.Pick(pdf, new List<int> { 3, 1 });
         Assert.Equal(new double[] { 420, 595 }, new[] { Width(picked, 1), Width(picked, 2) });

@@ -206,6 +206,60 @@ public class PdfImagesTests
         Assert.Equal(new[] { "/" + images[1].Name }, xobjects.Elements.Keys);
     }
 
+    /// <summary>The PDF after edit has changed it through PDFsharp.</summary>
+    private static byte[] Edited(byte[] pdf, Action<PdfDocument> edit)
+    {
+        var doc = PdfSharp.Pdf.IO.PdfReader.Open(new MemoryStream(pdf), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Modify);
+        edit(doc);
+        using var ms = new MemoryStream();
+        doc.Save(ms);
+        return ms.ToArray();
+    }
+
+    private static PdfDictionary XObjects(PdfPage page) => Deref(Deref(page.Elements["/Resources"])!.Elements["/XObject"])!;
+
+    [Fact]
+    public void An_image_inside_a_form_gets_no_range_and_is_not_deleted()
+    {
+        byte[] pdf = Edited(TwoImages(), doc =>
+        {
+            var xobjects = XObjects(doc.Pages[0]);
+            var inner = new PdfDictionary(doc);
+            inner.Elements["/Inner"] = xobjects.Elements.Values.First();
+            var res = new PdfDictionary(doc);
+            res.Elements["/XObject"] = inner;
+            var form = new PdfDictionary(doc);
+            form.Elements["/Subtype"] = new PdfName("/Form");
+            form.Elements["/Resources"] = res;
+            form.CreateStream(Encoding.Latin1.GetBytes("q 20 0 0 20 300 300 cm /Inner Do Q"));
+            doc.Internals.AddObject(form);
+            xobjects.Elements["/Fm0"] = form.Reference;
+            doc.Pages[0].Contents.PrependContent().CreateStream(Encoding.Latin1.GetBytes("/Fm0 Do"));
+        });
+        var images = PdfImages.List(pdf, 1);
+        Assert.Equal(("Inner", -1), (images[0].Name, images[0].StreamStart));
+        Assert.Throws<InvalidOperationException>(() => PdfImages.Delete(pdf, 1, images[0]));
+    }
+
+    [Fact]
+    public void Delete_keeps_a_resource_that_another_draw_or_page_still_uses()
+    {
+        byte[] pdf = Edited(PdfOps.AddImage(PdfOps.AddImage(PdfOps.CreateBlank(2), 1, Png, 10, 20, 40, 30), 1,
+            Convert.FromBase64String(PdfOpsDrawingTests.Jpeg), 100, 200, 64, 48), doc =>
+        {
+            var res = Deref(doc.Pages[0].Elements["/Resources"])!;
+            if (res.Reference == null) doc.Internals.AddObject(res);
+            doc.Pages[0].Elements["/Resources"] = doc.Pages[1].Elements["/Resources"] = res.Reference;
+            string png = XObjects(doc.Pages[0]).Elements.Keys.First(), jpeg = XObjects(doc.Pages[0]).Elements.Keys.Last();
+            doc.Pages[0].Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes($"q 40 0 0 30 300 20 cm {png} Do Q"));
+            doc.Pages[1].Contents.AppendContent().CreateStream(Encoding.Latin1.GetBytes($"q 64 0 0 48 100 200 cm {jpeg} Do Q"));
+        });
+        var images = PdfImages.List(pdf, 1);
+        byte[] after = PdfImages.Delete(PdfImages.Delete(pdf, 1, images[1]), 1, images[0]);
+        Assert.Equal(300.0, Assert.Single(PdfImages.List(after, 1)).Left);
+        Assert.NotNull(Assert.Single(PdfImages.List(after, 2)).Bytes);
+    }
+
     [Fact]
     public void Replace_draws_the_image_again_and_falls_back_to_a_white_cover()
     {
