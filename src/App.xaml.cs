@@ -30,7 +30,6 @@ namespace PdfTextEditor
                 // This must run before the main window is created, because only windows that load
                 // after registration get translated.
                 DisplayTextTranslator.Enable();
-                DisplayTextTranslator.Enable();
 
                 var main = new MainWindow();
                 MainWindow = main;

@@ -25,7 +25,7 @@ public static class PdfSign
         var store = new Pkcs12StoreBuilder().Build();
         using (var fs = File.OpenRead(pfxPath)) store.Load(fs, (password ?? "").ToCharArray());
 
-        var alias = (string?)null;
+        string? alias = null;
         // The first alias carrying a private key is used; other keys in the same file are ignored.
         foreach (var a in store.Aliases)
             if (store.IsKeyEntry(a)) { alias = a; break; }
