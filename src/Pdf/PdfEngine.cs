@@ -33,8 +33,8 @@ public sealed class PdfEngine
         /// <summary>
         /// Starting at ±double.MaxValue makes the first Min/Max take the glyph's own coordinates.
         /// </summary>
-        public double L = 1.7976931348623157e308, R = -1.7976931348623157e308;
-        public double B = 1.7976931348623157e308, T = -1.7976931348623157e308;
+        public double L = double.MaxValue, R = -double.MaxValue;
+        public double B = double.MaxValue, T = -double.MaxValue;
         public double EndX = double.NaN;
         public double EndY;   // 기준선 높이 — 실제 줄바꿈을 판정
         public string Font = "";
@@ -88,25 +88,24 @@ public sealed class PdfEngine
             if (acc.Text.Length > 0 && !double.IsNaN(acc.EndX))
             {
                 // 실제 줄바꿈인지 판정할 때는 직전 기준선 높이(EndY)를 쓴다.
-                double dy = Math.Abs((double)s.Get(1) - acc.EndY);
+                double dy = Math.Abs(s.Get(Vector.I2) - acc.EndY);
                 // A vertical jump over half the glyph height counts as a new line, and the gap is
                 // forced to infinity so a space is always inserted between lines.
-                double gap = (dy > sz * 0.5) ? double.MaxValue : s.Get(0) - acc.EndX;
+                double gap = (dy > sz * 0.5) ? double.MaxValue : s.Get(Vector.I1) - acc.EndX;
                 // A horizontal gap over 20% of the glyph height is taken as a word break; e.g.
                 // with height 10, a gap of 2.5 inserts a space and 1.5 does not.
                 if (gap > sz * 0.2)
                 {
-                    var sb = acc.Text;
-                    if (sb[sb.Length - 1] != ' ' && str[0] != ' ') acc.Text.Append(' ');
+                    if (acc.Text[acc.Text.Length - 1] != ' ' && str[0] != ' ') acc.Text.Append(' ');
                 }
             }
             acc.Text.Append(str);
-            acc.L = Math.Min(acc.L, Math.Min((double)s.Get(0), (double)e.Get(0)));
-            acc.R = Math.Max(acc.R, Math.Max((double)s.Get(0), (double)e.Get(0)));
+            acc.L = Math.Min(acc.L, Math.Min(s.Get(Vector.I1), e.Get(Vector.I1)));
+            acc.R = Math.Max(acc.R, Math.Max(s.Get(Vector.I1), e.Get(Vector.I1)));
             acc.B = Math.Min(acc.B, desc);
             acc.T = Math.Max(acc.T, asc);
-            acc.EndX = (double)e.Get(0);
-            acc.EndY = (double)e.Get(1);
+            acc.EndX = e.Get(Vector.I1);
+            acc.EndY = e.Get(Vector.I2);
         }
 
         public ICollection<EventType> GetSupportedEvents() => new HashSet<EventType> { EventType.RENDER_TEXT };
@@ -180,10 +179,10 @@ public sealed class PdfEngine
     {
         var cand = ops.Where(o => o.Editable).OrderBy(o => o.Index).ToList();
         if (cand.Count == 0) return new List<TextRun>();
-        var tmp = new List<List<OpInfo>> { new() { cand[0] } };
+        var lines = new List<List<OpInfo>> { new() { cand[0] } };
         for (int i = 1; i < cand.Count; i++)
         {
-            var last = tmp[^1][^1];
+            var last = lines[^1][^1];
             var cur = cand[i];
             // Lines join only when their indices are consecutive, so a run never spans an op shown
             // between them.
@@ -196,17 +195,17 @@ public sealed class PdfEngine
             bool gapOk = gap >= -h * 0.15 && gap < h * 2.2;
             bool sameFont = SimilarFont(last.FontName, cur.FontName);
             if (contig && sameLine && gapOk && sameFont)
-                tmp[^1].Add(cur);
+                lines[^1].Add(cur);
             else
-                tmp.Add(new List<OpInfo> { cur });
+                lines.Add(new List<OpInfo> { cur });
         }
         // 이웃 줄을 하나의 문단 조각으로 합친다. 문장이 끝나면 조각을 끊는다.
         var merged = new List<List<OpInfo>>();
-        var cur2 = new List<OpInfo>();
-        foreach (var c in tmp)
+        var block = new List<OpInfo>();
+        foreach (var line in lines)
         {
-            if (cur2.Count == 0) { cur2.AddRange(c); continue; }
-            var last = cur2[^1]; var first = c[0];
+            if (block.Count == 0) { block.AddRange(line); continue; }
+            var last = block[^1]; var first = line[0];
             double lh = Math.Max(1, last.Top - last.Bottom), ch = Math.Max(1, first.Top - first.Bottom);
             double h = Math.Max(lh, ch);
             // A signed vertical gap between boxes whichever is higher; a negative value means they
@@ -217,23 +216,23 @@ public sealed class PdfEngine
             bool nextLine = lineStep >= -h * 0.2 && lineStep <= h * 1.4;
             bool sameSize = Math.Abs(lh - ch) < h * 0.45;
             bool sameFont = SimilarFont(last.FontName, first.FontName);
-            bool endsSentence = EndsSentence(string.Concat(cur2.Select(o => o.Text)));
+            bool endsSentence = EndsSentence(string.Concat(block.Select(o => o.Text)));
             if (!endsSentence && near && nextLine && sameSize && sameFont)
-                cur2.AddRange(c);
+                block.AddRange(line);
             else
             {
-                merged.Add(cur2);
-                cur2 = new List<OpInfo>(c);
+                merged.Add(block);
+                block = new List<OpInfo>(line);
             }
             // Checked again after merging so a block that ends a sentence closes at once and is
             // not joined to the next line.
-            if (EndsSentence(string.Concat(cur2.Select(o => o.Text))))
+            if (EndsSentence(string.Concat(block.Select(o => o.Text))))
             {
-                merged.Add(cur2);
-                cur2 = new List<OpInfo>();
+                merged.Add(block);
+                block = new List<OpInfo>();
             }
         }
-        if (cur2.Count > 0) merged.Add(cur2);
+        if (block.Count > 0) merged.Add(block);
         return merged.Select(MakeRun).ToList();
     }
 
