@@ -141,15 +141,15 @@ public static class PdfImages
             int start   = doStart;
 
             int qPos = FindPrecedingToken(s, doStart, "q");
-            int cand = FindFollowingToken(s, doEnd, "Q");
+            int qEnd = FindFollowingToken(s, doEnd, "Q");
             // q/Q are absorbed only when they directly surround the Do and balance within that
             // span. For example, "q 100 0 0 50 10 20 cm /Im0 Do Q" does not qualify, because the
             // cm operands sit between q and Do. That range covers only "/Im0 Do", and the q/Q pair
             // is left in place, which still balances.
-            if (qPos >= 0 && cand > doEnd && IsBalancedQ(s, qPos, cand + 1))
+            if (qPos >= 0 && qEnd > doEnd && IsBalancedQ(s, qPos, qEnd + 1))
             {
                 start = qPos;
-                doEnd = cand + 1;
+                doEnd = qEnd + 1;
             }
             list.Add((m.Groups["name"].Value, start, doEnd));
         }
@@ -168,7 +168,7 @@ public static class PdfImages
         var start = i - token.Length + 1;
         // The token must start at the beginning of the string or after whitespace or a delimiter,
         // so the q at the end of a longer name is not matched.
-        if (start > 0 && !IsWsOrDelim(s[start - 1]) && !char.IsWhiteSpace(s[start - 1])) return -1;
+        if (start > 0 && !IsWsOrDelim(s[start - 1])) return -1;
         return start;
     }
 
@@ -180,7 +180,7 @@ public static class PdfImages
         for (int j = 0; j < token.Length; j++) if (s[i + j] != token[j]) return -1;
         int end = i + token.Length - 1;
         // The token must also end at a boundary, so Q followed by more letters does not match.
-        if (end + 1 < s.Length && !IsWsOrDelim(s[end + 1]) && !char.IsWhiteSpace(s[end + 1])) return -1;
+        if (end + 1 < s.Length && !IsWsOrDelim(s[end + 1])) return -1;
         return end;
     }
 
@@ -205,9 +205,9 @@ public static class PdfImages
     {
         if (i + token.Length > s.Length) return false;
         for (int j = 0; j < token.Length; j++) if (s[i + j] != token[j]) return false;
-        if (i > 0 && !IsWsOrDelim(s[i - 1]) && !char.IsWhiteSpace(s[i - 1])) return false;
+        if (i > 0 && !IsWsOrDelim(s[i - 1])) return false;
         int end = i + token.Length;
-        if (end < s.Length && !IsWsOrDelim(s[end]) && !char.IsWhiteSpace(s[end])) return false;
+        if (end < s.Length && !IsWsOrDelim(s[end])) return false;
         return true;
     }
 

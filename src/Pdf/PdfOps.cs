@@ -189,7 +189,7 @@ public static class PdfOps
 
     public static byte[] AddImage(byte[] b, int page, byte[] image, double x, double y, double w, double h) => Stamp(b, doc =>
     {
-        iText.IO.Image.ImageData img = ImageDataFactory.Create(image);
+        ImageData img = ImageDataFactory.Create(image);
         // The image is scaled to fit the given rectangle with its x, y as the bottom-left corner.
         new PdfCanvas(doc.GetPage(page)).AddImageFittedIntoRectangle(img, new Rectangle((float)x, (float)y, (float)w, (float)h), false);
     });
@@ -418,10 +418,10 @@ public static class PdfOps
         // inverted scale.
         if (max <= 0) max = 1;
         int bars = values.Length;
-        float bottomPad = w * 0.05f;
+        float barGap = w * 0.05f;
         // Gaps of 5% of the width sit before, between and after the bars, so with 4 bars in 200
         // points each gap is 10 and each bar 37.5.
-        float barW = (w - bottomPad * (bars + 1)) / bars;
+        float barW = (w - barGap * (bars + 1)) / bars;
         PdfCanvas cv = new(doc.GetPage(page));
         cv.SaveState();
         // axis
@@ -434,7 +434,7 @@ public static class PdfOps
             // Bars reach at most 90% of the height, leaving room above the tallest bar for its
             // value label.
             float bh = (float)(values[i] / max * h * 0.9);
-            float bx = left + bottomPad + i * (barW + bottomPad);
+            float bx = left + barGap + i * (barW + barGap);
             // Every bar is at least one point tall so zero or negative values still show a mark.
             cv.Rectangle(bx, bottom, barW, Math.Max(1f, bh)).Fill();
         }
@@ -446,11 +446,11 @@ public static class PdfOps
             string label = i < labels.Length ? labels[i] : (i + 1).ToString();
             if (label.Length > 8) label = label[..8];
             float lw = f.GetWidth(label, 8f);
-            float tx = left + bottomPad + i * (barW + bottomPad) + barW / 2 - lw / 2;
+            float tx = left + barGap + i * (barW + barGap) + barW / 2 - lw / 2;
             cv.SetTextMatrix(1, 0, 0, 1, tx, bottom - 12f).ShowText(label);
             string vstr = values[i].ToString("0.##");
             float vw = f.GetWidth(vstr, 8f);
-            float vx = left + bottomPad + i * (barW + bottomPad) + barW / 2 - vw / 2;
+            float vx = left + barGap + i * (barW + barGap) + barW / 2 - vw / 2;
             float vy = (float)(values[i] / max * h * 0.9);
             cv.SetTextMatrix(1, 0, 0, 1, vx, bottom + Math.Max(1f, vy) + 2f).ShowText(vstr);
         }
