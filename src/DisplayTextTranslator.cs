@@ -121,7 +121,7 @@ public static class DisplayTextTranslator
         // The children are listed first, since translating a Span's runs changes its TextBlock's
         // content.
         foreach (var child in LogicalTreeHelper.GetChildren(obj).Cast<object>().ToList())
-            if (child is DependencyObject child2) TranslateObject(child2);
+            if (child is DependencyObject childObject) TranslateObject(childObject);
     }
 
     /// <summary>

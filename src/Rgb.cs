@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-
 namespace PdfTextEditor;
 
 // An RGB colour as a small value type.
